@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using HarmonyLib;
 using Verse;
@@ -105,7 +106,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 recentEvents = FormatRecentEventsLocked();
             }
 
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
             builder.Append("[Compatibility Fix Pack] Multiplayer desync diagnostics ");
             builder.Append(phase);
             builder.Append(". ");
@@ -219,7 +220,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 return "pawn=null";
             }
 
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
             builder.Append("pawn=");
             builder.Append(pawn.ThingID);
             builder.Append(" thingID=");
@@ -252,7 +253,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 return "thing=null";
             }
 
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
             builder.Append("thing=");
             builder.Append(thing.ThingID);
             builder.Append(" thingID=");
@@ -303,7 +304,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 return "none";
             }
 
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
             bool first = true;
             foreach (KeyValuePair<string, int> pair in Counters)
             {
@@ -332,7 +333,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 return "none";
             }
 
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            StringBuilder builder = new StringBuilder();
             for (int index = 0; index < RecentEvents.Count; index++)
             {
                 if (index > 0)

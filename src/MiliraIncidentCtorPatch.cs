@@ -4,6 +4,7 @@
  * constructor throws.
  */
 using System;
+using Verse;
 
 namespace Light.MultiplayerCompatibilityFixPack
 {
@@ -17,7 +18,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                 return;
             }
 
-            Verse.Rand.PushState(0x4D494E45);
+            Rand.PushState(0x4D494E45);
             __state = true;
         }
 
@@ -25,7 +26,7 @@ namespace Light.MultiplayerCompatibilityFixPack
         {
             if (__state)
             {
-                Verse.Rand.PopState();
+                Rand.PopState();
             }
             return __exception;
         }
