@@ -299,8 +299,7 @@ namespace Light.MultiplayerCompatibilityFixPack
                             continue;
                         }
 
-                        var parameters = candidate.GetParameters();
-                        if (parameters.Length == 2)
+                        if (candidate.GetParameters().Length == 2)
                         {
                             method = candidate;
                             break;

@@ -185,8 +185,7 @@ namespace Light.MultiplayerCompatibilityFixPack
         /// </summary>
         private static int FloatBits(float value)
         {
-            var bytes = BitConverter.GetBytes(value);
-            return BitConverter.ToInt32(bytes, 0);
+            return BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
         }
 
         /// <summary>
@@ -204,8 +203,7 @@ namespace Light.MultiplayerCompatibilityFixPack
 
             try
             {
-                var value = field.GetValue(instance);
-                var list = value as IEnumerable;
+                var list = field.GetValue(instance) as IEnumerable;
                 if (list == null)
                 {
                     return 0;
